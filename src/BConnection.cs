@@ -186,8 +186,7 @@ namespace Valretra.ReportingServices.BDataExtension
 
         int Microsoft.ReportingServices.DataProcessing.IDbConnection.ConnectionTimeout
         {
-            // Always 0, whatever the wrapped connection uses.
-            get { return 0; }
+            get { return w.ConnectionTimeout; }
         }
 
         string Microsoft.ReportingServices.DataProcessing.IDbConnectionExtension.Impersonate

@@ -100,6 +100,13 @@ namespace Valretra.ReportingServices.BDataExtension.Tests
         }
 
         [Fact]
+        public void ConnectionTimeoutIsTheWrappedConnections()
+        {
+            SqlConnectionWrapper sql;
+            Assert.Equal(30, Create("Data Source=db1;Connect Timeout=30", out sql).ConnectionTimeout);
+        }
+
+        [Fact]
         public void AssemblyDirectoryIsTheFolderOfTheExtension()
         {
             Assert.Equal(System.IO.Path.GetDirectoryName(typeof(BConnection).Assembly.Location), BConnection.AssemblyDirectory);
