@@ -119,14 +119,20 @@ namespace Valretra.ReportingServices.BDataExtension
             {
                 // move back to regular database
                 c = w.CreateCommand();
-                // Without an Initial Catalog in the connection string, m_origdb is empty and this
-                // runs "use []". Unlike the earlier steps, a failure here is not caught and
+                // Without an Initial Catalog or Database in the connection string, m_origdb is empty
+                // and this runs "use []". Unlike the earlier steps, a failure here is not caught and
                 // propagates out of Open.
                 c.CommandText = "use [" + m_origdb.Replace("]", "]]") + "]";
                 c.CommandType = Microsoft.ReportingServices.DataProcessing.CommandType.Text;
-                r = c.ExecuteReader(Microsoft.ReportingServices.DataProcessing.CommandBehavior.SingleResult);
-                r.Dispose();
-                c.Dispose();
+                try
+                {
+                    r = c.ExecuteReader(Microsoft.ReportingServices.DataProcessing.CommandBehavior.SingleResult);
+                    r.Dispose();
+                }
+                finally
+                {
+                    c.Dispose();
+                }
             }
 
         }
@@ -160,6 +166,10 @@ namespace Valretra.ReportingServices.BDataExtension
                     // Remembered so Open can return to this database after the key has been opened
                     // elsewhere.
                     m_origdb = B["Initial Catalog"].ToString();
+                }
+                else if (B.ContainsKey("Database"))
+                {
+                    m_origdb = B["Database"].ToString();
                 }
 
                 w.ConnectionString = B.ConnectionString;

@@ -50,6 +50,7 @@ namespace Valretra.ReportingServices.BDataExtension.Tests
         [Theory]
         [InlineData("Initial Catalog=Sales;bpwd=secret", "open symmetric key dbdx decryption by password='secret'")]
         [InlineData("Initial Catalog=Sales;bdb=Vault", "use [Vault]|use [Sales]")]
+        [InlineData("Database=Sales;bdb=Vault", "use [Vault]|use [Sales]")]
         public void LeavesOutTheStepWhoseKeyIsAbsent(string connectionString, string statements)
         {
             SqlConnectionWrapper sql;
