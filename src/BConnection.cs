@@ -15,8 +15,8 @@ namespace Valretra.ReportingServices.BDataExtension
         {
             get
             {
-                string codeBase = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                Uri uri = new Uri(codeBase);
+                string location = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                Uri uri = new Uri(location);
                 string path = System.Uri.UnescapeDataString(uri.AbsolutePath);
                 return System.IO.Path.GetDirectoryName(path);
             }
